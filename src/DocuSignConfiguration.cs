@@ -2,7 +2,7 @@ namespace DocuSign
 {
     using System;
     using Microsoft.Xrm.Sdk;
-    using DSREST.DS;
+    using static DSREST.DS;
 
     public class DocuSignConfiguration : IPlugin
     {
@@ -35,7 +35,7 @@ namespace DocuSign
                         {
                             // The admin and single-record checks run in pre-operation, so a thrown
                             // exception stops the create before the record is written.
-                            case PipelineStageNumber.PreOperation:
+                            case Extensions.PLUGIN_STAGE_PRE_OPERATION:
                                 if (!user.HasAdminRole())
                                 {
                                     throw new InvalidPluginExecutionException("Only system administrators can create docusign account configurations - please contact your system administrator");
@@ -52,7 +52,7 @@ namespace DocuSign
                                     throw new InvalidPluginExecutionException("There are already 1 or more DocuSign Configuration Entities - try updating or removing those before creating a new one");
                                 } // we're OK to create a new one since we don't have one already
                                 break;
-                            case PipelineStageNumber.PostOperation:
+                            case Extensions.PLUGIN_STAGE_POST_OPERATION:
                             default:
                                 break;
                         }
@@ -63,7 +63,7 @@ namespace DocuSign
                         tracingService.Trace(String.Format("{0} Execute- {1} stage: '{2}' primaryEntity: '{3}'", EntityModels.DocuSignAccountConfigModel.LOGICAL_NAME, context.MessageName, context.Stage.ToString(), context.PrimaryEntityName));
 
                         // in an update we want to check that the executing user is an admin
-                        if (context.Stage == PipelineStageNumber.PreOperation && !user.HasAdminRole())
+                        if (context.Stage == Extensions.PLUGIN_STAGE_PRE_OPERATION && !user.HasAdminRole())
                         {
                             throw new InvalidPluginExecutionException("Only system administrators can update DocuSign account configurations");
                         }
@@ -86,7 +86,7 @@ namespace DocuSign
 
                         // Data removal is scheduled in pre-operation, so a failure here cancels
                         // the delete and the configuration stays in place.
-                        if (context.Stage == PipelineStageNumber.PreOperation)
+                        if (context.Stage == Extensions.PLUGIN_STAGE_PRE_OPERATION)
                         {
                             // The false argument is passed through as given; its meaning lies in
                             // the called method.

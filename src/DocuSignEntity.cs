@@ -1,6 +1,4 @@
-using DocuSign.DSSDKModels;
 using DocuSign.EntityModels;
-using DocuSign.Networking;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
@@ -54,7 +52,7 @@ namespace DocuSign
                         trace.Trace(string.Format("{0} Execute {1} stage:'{2}' depth:'{3}'", DocuSignEntityModel.LOGICAL_NAME, context.MessageName, context.Stage.ToString(), context.Depth.ToString()));
                         switch(context.Stage)
                         {
-                            case PluginStageNumericStatics.PRE_VALIDATION:
+                            case Extensions.PLUGIN_STAGE_PRE_VALIDATION:
                                 if(!user.HasAdminRole())
                                 {
                                     throw new InvalidPluginExecutionException("Only admins can create docusign_entity entities");
@@ -79,7 +77,7 @@ namespace DocuSign
                         trace.Trace(string.Format("Completed: {0} Execute- {1} stage: '{2}' primaryEntity: '{3}'", DocuSignEntityModel.LOGICAL_NAME, context.MessageName, context.Stage.ToString(), context.PrimaryEntityName));
                         break;
                     case "update":
-                        if (context.Stage != PluginStageNumericStatics.PRE_VALIDATION)
+                        if (context.Stage != Extensions.PLUGIN_STAGE_PRE_VALIDATION)
                         {
                             return;
                         }

@@ -2,7 +2,7 @@ namespace DocuSign
 {
     using System;
     using Microsoft.Xrm.Sdk;
-    using DSIntegrationPlugin.PluginExecutionHandlers;
+    using DocuSign.LanbeRio.PluginExecutionHandlers;
 
     public class DocuSignRequest : IPlugin
     {

@@ -30,6 +30,15 @@ namespace DocuSign.EntityModels {
 				public static readonly double DEFAULT_ENVELOPE_WARNING_THRESHOLD_PERCENTAGE = 25;
 
 				/// <summary>
+				/// The option set values of docusign_environmentlist.
+				/// </summary>
+				public enum docuSignEnvironments {
+						Production = 506100000,
+						Demo = 506100001,
+						EU = 506100002
+				}
+
+				/// <summary>
 				/// The leading space is part of the value, so anything joining an organization name
 				/// in front of it needs no separator of its own.
 				/// </summary>

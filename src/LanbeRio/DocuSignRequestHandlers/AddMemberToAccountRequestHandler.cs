@@ -1,4 +1,3 @@
-using DocuSign.DSRequestHandler;
 using DocuSign.DSREST;
 using DocuSign.EntityModels;
 using DocuSign.Exceptions;

@@ -1,5 +1,4 @@
 using DocuSign.LanbeRio;
-using DocuSign.DSRequestHandler;
 using DocuSign.DSREST;
 using DocuSign.EntityModels;
 using Microsoft.Xrm.Sdk;

@@ -1,5 +1,4 @@
 using DocuSign.EntityModels;
-using DranoMex;
 using Microsoft.Xrm.Sdk;
 using System.Collections.Generic;
 using System.IO;

@@ -7,7 +7,6 @@ using System.Runtime.Serialization.Json;
 using System;
 using System.Text;
 using DocuSign.DSREST;
-using DranoMex;
 
 namespace DocuSign.LanbeRio.DocuSignRequestHandlers
 {

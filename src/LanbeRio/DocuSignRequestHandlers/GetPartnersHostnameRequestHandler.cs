@@ -2,7 +2,6 @@ using DocuSign.EntityModels;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
-using Networking;
 using System.Collections.Generic;
 using DocuSign.DSREST;
 

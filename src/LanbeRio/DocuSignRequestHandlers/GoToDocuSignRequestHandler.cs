@@ -2,7 +2,6 @@ using Microsoft.Xrm.Sdk;
 using System.Collections.Generic;
 using DocuSign.DSREST;
 using DocuSign.EntityModels;
-using DranoMex;
 
 namespace DocuSign.LanbeRio.DocuSignRequestHandlers
 {

@@ -1,6 +1,5 @@
 using DocuSign.DSREST;
 using DocuSign.EntityModels;
-using DranoMex;
 using Microsoft.Xrm.Sdk;
 using System.Collections.Generic;
 using System;

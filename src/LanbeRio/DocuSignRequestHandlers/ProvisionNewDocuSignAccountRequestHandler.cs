@@ -73,7 +73,7 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
             if (provInfo.distributorPassword.IsNullOrEmpty ())
                 provInfo.distributorPassword = "YOUR_DISTRIBUTOR_PASSWORD";
             if (provInfo.defaultPlanId.IsNullOrEmpty ())
-                provInfo.defaultPlanId = (env == DS.DocuSignEnv.DEMO ? "6d88c279-d478-4c59-8de4-0f2282ac53ed" : "8e68434d-d6f7-4bc9-85e0-ee78a597c8b0");
+                provInfo.defaultPlanId = (env == DS.DocuSignEnv.Demo ? "6d88c279-d478-4c59-8de4-0f2282ac53ed" : "8e68434d-d6f7-4bc9-85e0-ee78a597c8b0");
             // Step five - Build info object to make account request and make account request - account to be based off provisioning CRM identity - throw exception if we fail to acquire account-specific creds, because we need them for subsequent account config entity, and therefore, for this plugin
             String accountName = strFirstName + " " + strLastName;
             // When the org name is known, the account name becomes e.g. "Ann Lee Dynamics Org:

@@ -1,6 +1,5 @@
 using DocuSign.LanbeRio;
 using DocuSign.LanbeRio.DocuSignRequestHandlers;
-using DocuSign.DSRequestHandler;
 using DocuSign.DSREST;
 using DocuSign.EntityModels;
 using DocuSign.Exceptions;
