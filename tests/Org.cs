@@ -17,6 +17,11 @@ namespace DocuSign.Tests
     {
         public const string Admin = "Alice Admin", TraceAdmin = "Tom Trace", Sender = "Sam Sender", NoRole = "Nora Norole";
 
+        /// <summary>The signing service stand-in's first account (stubs/SigningService/seed.json).</summary>
+        public const string AccountGuid = "7f3c1e2a-5b1d-4c8e-9a10-3d2f00000001", ApiPassword = "api-contoso-1",
+            Owner = "olivia.owner@contoso.example", OwnerPassword = "Owner-pass-1", OwnerUserId = "c0ffee00-0000-4000-8000-000000000001",
+            Member = "riley.member@contoso.example", MemberUserId = "c0ffee00-0000-4000-8000-000000000002", Demo = "506100001";
+
         public static Organization Open() => new Organization(Path.Combine(Path.GetTempPath(), "org-" + Guid.NewGuid() + ".json"));
 
         public static IOrganizationService As(this Organization org, string who) => org.ServiceFor(org.FindUser(who).Id);
@@ -39,8 +44,8 @@ namespace DocuSign.Tests
             service.RetrieveMultiple(new QueryExpression(entityName) { ColumnSet = new ColumnSet(true) }).Entities.ToArray();
 
         /// <summary>A valid configuration as an administrator creates it.</summary>
-        public static Guid CreateValidConfiguration(this IOrganizationService admin, string apiPassword = "api-password",
-            string server = "https://demo.docusign.net/restapi/v2", string accountId = "a1b2c3d4-0000-4000-8000-000000000001", string loginEmail = "owner@contoso.example")
+        public static Guid CreateValidConfiguration(this IOrganizationService admin, string apiPassword = ApiPassword,
+            string server = "https://demo.docusign.net/restapi/v2", string accountId = AccountGuid, string loginEmail = Owner)
         {
             Assert.True(Utilities.TryEncrypt(apiPassword, out string key, out string encrypted));
             return admin.Create(new Entity("docusign_accountconfiguration")
@@ -51,6 +56,7 @@ namespace DocuSign.Tests
                 ["docusign_loginpasswordencrypted"] = encrypted,
                 ["docusign_encryptionkey"] = key,
                 ["docusign_loginemail"] = loginEmail,
+                ["docusign_systemsenduserid"] = OwnerUserId,
             });
         }
 
