@@ -18,5 +18,13 @@ namespace DocuSign
                 return hostName.IsNullOrEmpty() ? "localhost" : hostName;
             }
         }
+
+        /// <summary>
+        /// Key shared with the partner host (DOCUSIGN_ROTATION_KEY), in CryptoKey's format.
+        /// </summary>
+        public static string RotationKey
+        {
+            get { return Environment.GetEnvironmentVariable("DOCUSIGN_ROTATION_KEY"); }
+        }
     }
 }

@@ -36,7 +36,7 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
 
             Crypto roCrypto = new Crypto(new AesManaged());
             CryptoKey rotation_symb_key = new CryptoKey(new AesManaged());
-            roCrypto.Init("ROTATION_KEY_PLACEHOLDER");
+            roCrypto.Init(ConfigurationProperties.RotationKey);
 
             string stokepKo= roCrypto.Encrypt(
                         Convert.ToBase64String(Encoding.UTF8.GetBytes(accountConfigModel.DocuSignSystemSendUserId))
