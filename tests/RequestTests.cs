@@ -86,7 +86,7 @@ namespace DocuSign.Tests
         {
             var org = Open();
             var admin = org.As(Admin);
-            admin.CreateValidConfiguration(server: "https://127.0.0.1:9/restapi/v2");
+            admin.CreateValidConfiguration(server: "https://no-call.invalid/restapi/v2");
             admin.CreateDocuSignEntity("account");
             var account = admin.All("account")[0];
             Assert.Equal("{\"ok\":\"ok\"}", admin.Request("updateallenvelopestatus", "strEntityLogicalName", "account", "strEntityId", account.Id.ToString()));

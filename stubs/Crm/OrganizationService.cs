@@ -45,7 +45,7 @@ namespace Crm
         public void Update(Entity entity) => _org.Run(() =>
         {
             var target = Organization.Project(entity, null);
-            if (target.Id == Guid.Empty && target.GetAttributeValue<Guid>(target.LogicalName + "id") is Guid key) target.Id = key;
+            if (target.Id == Guid.Empty) target.Id = target.GetAttributeValue<Guid>(target.LogicalName + "id");
             var record = Existing(target.LogicalName, target.Id);
             RunSteps("Update", target, target, 10, 20);
             foreach (var attribute in target.Attributes)
