@@ -205,13 +205,13 @@ namespace SigningService
             Settings = (user.userSettings ?? new List<UserSetting>()).ToDictionary(s => s.name, s => s.value),
         };
 
-        static async Task<string> Body(HttpContext http)
+        public static async Task<string> Body(HttpContext http)
         {
             using var reader = new StreamReader(http.Request.Body, Encoding.UTF8);
             return await reader.ReadToEndAsync();
         }
 
-        static T Read<T>(string json)
+        public static T Read<T>(string json)
         {
             using var stream = new MemoryStream(Encoding.UTF8.GetBytes(json));
             return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);

@@ -2,7 +2,6 @@
 // plugin encrypts with the rotation key shared with it.
 using DocuSign.DSREST;
 using DocuSign.Integrations.Encryption;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using static DocuSign.LanbeRio.DocuSignRequestHandlers.ValidateMemberAccountStatusRequestHandler;
@@ -15,11 +14,7 @@ namespace SigningService
         {
             app.MapPost("/partners/msdynamics/api/ValidateMemberAccountStatus", async (HttpContext http) =>
             {
-                string body;
-                using (var reader = new StreamReader(http.Request.Body, Encoding.UTF8)) body = await reader.ReadToEndAsync();
-                ValidateMemberAccountStatusRequestJson request;
-                using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(body)))
-                    request = (ValidateMemberAccountStatusRequestJson)new DataContractJsonSerializer(typeof(ValidateMemberAccountStatusRequestJson)).ReadObject(stream);
+                var request = Api.Read<ValidateMemberAccountStatusRequestJson>(await Api.Body(http));
 
                 var crypto = new Crypto(new AesManaged());
                 crypto.Init(rotationKey);
