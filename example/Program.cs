@@ -71,7 +71,7 @@ try
             break;
     }
 }
-catch (InvalidPluginExecutionException e)
+catch (Exception e)
 {
     Console.Error.WriteLine(e.Message);
     return 1;
