@@ -38,11 +38,11 @@ namespace DocuSign
         {
             if (_canLog)
             {
-                // When logging is on, the record goes into the trace entity and the args are
-                // dropped, so a formatted message arrives unformatted; the category is always
-                // Exception on this overload.
+                // When logging is on, the record goes into the trace entity with the args applied
+                // as the platform tracer applies them; the category is always Exception on this
+                // overload.
                 var logName = $"{_context.PrimaryEntityName}-{_context.MessageName}--Stage_{_context.Stage.ToString()}-Depth_{_context.Depth.ToString()}-InTransaction_{_context.IsInTransaction.ToString()}";
-                Log(logName, DocuSignIssueCategory.Exception, message);
+                Log(logName, DocuSignIssueCategory.Exception, args.IsNullOrEmpty() ? message : string.Format(message, args));
             }
             else
             {
@@ -57,7 +57,7 @@ namespace DocuSign
             if (_canLog)
             {
                 var logName = $"{_context.PrimaryEntityName}--{_context.MessageName}-Stage{_context.Stage.ToString()}";
-                Log(logName, issueCategory, message);
+                Log(logName, issueCategory, args.IsNullOrEmpty() ? message : string.Format(message, args));
             }
             else
             {

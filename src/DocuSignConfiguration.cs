@@ -88,6 +88,10 @@ namespace DocuSign
                         // the delete and the configuration stays in place.
                         if (context.Stage == Extensions.PLUGIN_STAGE_PRE_OPERATION)
                         {
+                            if (!user.HasAdminRole())
+                            {
+                                throw new InvalidPluginExecutionException("Only system administrators can delete DocuSign account configurations");
+                            }
                             // The false argument is passed through as given; its meaning lies in
                             // the called method.
                             service.ScheduleTheDeletionOfAllDocuSignData(false);

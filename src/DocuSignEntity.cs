@@ -85,6 +85,13 @@ namespace DocuSign
                         {
                             throw new InvalidPluginExecutionException("Only admins can update a docusign_entity");
                         }
+                        // The target holds only the changed attributes; the stored record gives the others.
+                        DocuSignEntityModel storedEntityModel = service.GetDocuSignEntityModelById(entity.Id);
+                        if (storedEntityModel != null)
+                        {
+                            foreach (var attribute in entity.Attributes) storedEntityModel.UnderlyingEntity[attribute.Key] = attribute.Value;
+                            entityModel = storedEntityModel;
+                        }
 
                         if(entityModel.Name.IsNullOrEmpty())
                         {
@@ -298,7 +305,7 @@ namespace DocuSign
             OneToManyRelationshipMetadata[] relationshipMetadata = entityResponse.EntityMetadata.ManyToOneRelationships;
             Array.Sort(relationshipMetadata, new RelationshpComparerByRefeferencedEntity());
             int iCount = 0;
-            Regex searchFilterMatcher = strSearchFilter.IsNullOrEmpty() ? null : new Regex(".*" + strSearchFilter + ".*", RegexOptions.IgnoreCase);
+            Regex searchFilterMatcher = strSearchFilter.IsNullOrEmpty() ? null : new Regex(".*" + Regex.Escape(strSearchFilter) + ".*", RegexOptions.IgnoreCase);
             for (int i = 0; i < page; i++)
             {
                 if (result.Count > 0)

@@ -391,12 +391,13 @@ namespace DocuSign
 
         #region Privilege/Role Acquisition
         /// <summary>
-        /// Returns all DocuSign privileges for a passed CRM user guid
+        /// Returns all DocuSign privileges for a passed CRM user guid, or for a passed role guid
         /// </summary>
         /// <param name="service">an organization service</param>
-        /// <param name="userId">the crm user's guid</param>
+        /// <param name="userId">the crm user's guid, or the role's guid when bIsRoleId is set</param>
+        /// <param name="bIsRoleId">whether userId is a role's guid</param>
         /// <returns></returns>
-        public static List<PrivilegeModel> GetDocuSignPrivilegesFor(this IOrganizationService service, System.Guid userId)
+        public static List<PrivilegeModel> GetDocuSignPrivilegesFor(this IOrganizationService service, System.Guid userId, bool bIsRoleId = false)
         {
             string[] docuSignPrivArray = new string[]
             {
@@ -462,10 +463,10 @@ namespace DocuSign
                                 LinkToAttributeName = "roleid",
                                 LinkCriteria =
                                 {
-                                    // Only the roles of the passed systemuserid
+                                    // Only the roles of the passed systemuserid, or only the passed role
                                     Conditions =
                                     {
-                                        new ConditionExpression("systemuserid", ConditionOperator.Equal, userId)
+                                        new ConditionExpression(bIsRoleId ? "roleid" : "systemuserid", ConditionOperator.Equal, userId)
                                     }
                                 }
                             }
@@ -569,7 +570,7 @@ namespace DocuSign
             {
                 RoleModel tempRoleModel = new RoleModel(rawRoleEntity);
                 // Runs one extra privilege query per role, so cost grows with the number of roles.
-                tempRoleModel.Privileges = GetDocuSignPrivilegesFor(service, tempRoleModel.Id);
+                tempRoleModel.Privileges = GetDocuSignPrivilegesFor(service, tempRoleModel.Id, true);
                 rolesList.Add(tempRoleModel);
             }
 

@@ -40,6 +40,8 @@ namespace DocuSign.Tests
             var id = admin.CreateValidConfiguration();
             admin.CreateDocuSignEntity("contact");
             admin.Create(new Entity("docusign_user") { ["docusign_name"] = "x" });
+            Assert.Contains("Only system administrators can delete", Assert.Throws<InvalidPluginExecutionException>(() => org.As(Sender).Delete("docusign_accountconfiguration", id)).Message);
+            Assert.Single(admin.All("docusign_user"));
             admin.Delete("docusign_accountconfiguration", id);
             Assert.Empty(admin.All("docusign_user"));
             Assert.Empty(admin.All("docusign_entity"));
@@ -83,6 +85,9 @@ namespace DocuSign.Tests
             var id = admin.CreateDocuSignEntity("account");
             Assert.Equal("UseLabel", org.Relationship("docusign_account_docusign_status").MenuBehavior);
 
+            admin.Update(new Entity("docusign_entity", id) { ["docusign_signingenabled"] = false });
+            Assert.Equal("UseLabel", org.Relationship("docusign_account_docusign_status").MenuBehavior);
+            admin.Update(new Entity("docusign_entity", id) { ["docusign_signingenabled"] = true });
             admin.Update(new Entity("docusign_entity", id) { ["docusign_name"] = "account", ["docusign_signingenabled"] = false, ["docusign_getsignaturesenabled"] = false });
             Assert.Equal("DoNotDisplay", org.Relationship("docusign_account_docusign_status").MenuBehavior);
             admin.Update(new Entity("docusign_entity", id) { ["docusign_name"] = "account", ["docusign_signingenabled"] = true, ["docusign_getsignaturesenabled"] = false });

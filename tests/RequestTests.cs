@@ -45,6 +45,10 @@ namespace DocuSign.Tests
             Assert.False(sender.GetProperty("is_admin").GetBoolean());
             Assert.True(sender.GetProperty("has_request").GetBoolean());
             Assert.False(sender.GetProperty("has_config").GetBoolean());
+
+            var rolePrivileges = Assert.Single(org.As(Admin).GetUserById(org.FindUser(Sender).Id, true).Roles).Privileges.Select(p => p.Name).ToList();
+            Assert.Contains("prvCreatedocusign_request", rolePrivileges);
+            Assert.DoesNotContain("prvCreatedocusign_accountconfiguration", rolePrivileges);
         }
 
         [Fact]
@@ -100,8 +104,11 @@ namespace DocuSign.Tests
             var org = Open();
             Assert.Contains("unsupported docusign request nosuchrequest", Assert.Throws<InvalidPluginExecutionException>(() => org.As(Admin).Request("nosuchrequest")).Message);
             Assert.Contains("appropriate permissions", Assert.Throws<InvalidPluginExecutionException>(() => org.As(NoRole).Request("getpartnershostname")).Message);
+            var namedSystem = org.As(Admin).Create(new Entity("systemuser") { ["fullname"] = "SYSTEM", ["firstname"] = "", ["lastname"] = "SYSTEM" });
+            Assert.Contains("appropriate permissions", Assert.Throws<InvalidPluginExecutionException>(() => org.ServiceFor(namedSystem).Request("getpartnershostname")).Message);
             Assert.Contains("docusign_name", Assert.Throws<InvalidPluginExecutionException>(() => org.As(Admin).Create(new Entity("docusign_request"))).Message);
             Assert.Empty(org.As(Admin).All("docusign_request"));
+            Assert.Contains("partnersHostname", org.ServiceFor(org.FindUser("system@contoso.example").Id).Request("getpartnershostname"));
         }
     }
 }

@@ -1,9 +1,14 @@
 using DocuSign.DSREST;
 using DocuSign.EntityModels;
+using DocuSign.Integrations.Encryption;
 using DocuSign.LanbeRio.DocuSignRequestHandlers;
 using Microsoft.Xrm.Sdk;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace DocuSign.Tests
@@ -72,6 +77,19 @@ namespace DocuSign.Tests
             Assert.Same(error, first);
             Assert.True(response.ContainsAtLeastOneAPIError(null, out _));
             Assert.False(new AddUserResponse { newUsers = new List<ResponseUser>() }.ContainsAtLeastOneAPIError(400, out _));
+        }
+
+        [Fact]
+        public void AnEncryptedPasswordDecryptsToItselfAndAnEnvelopeNeedsNoTimesItHasNotReached()
+        {
+            Assert.True(Utilities.TryEncrypt("Kennwort-äöü-1", out string key, out string encrypted));
+            var crypto = new Crypto(new AesManaged());
+            crypto.Init(key);
+            Assert.Equal("Kennwort-äöü-1", crypto.Decrypt(encrypted));
+
+            string sent = "{\"status\":\"sent\",\"createdDateTime\":\"2026-11-21T09:00:00Z\",\"sentDateTime\":\"2026-11-21T10:00:00Z\",\"envelopeId\":\"e2\"}";
+            using var json = new MemoryStream(Encoding.UTF8.GetBytes(sent));
+            Assert.Null(((EnvelopeResponse)new DataContractJsonSerializer(typeof(EnvelopeResponse)).ReadObject(json)).completedDateTime);
         }
 
         [Fact]

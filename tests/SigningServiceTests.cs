@@ -130,13 +130,13 @@ namespace DocuSign.Tests
             admin.CreateValidConfiguration();
             admin.CreateDocuSignEntity("account");
             var account = admin.All("account")[0].ToEntityReference();
-            Guid Status(string envelopeId) => admin.Create(new Entity("docusign_status")
+            Guid Status(string envelopeId, string lastCheck = "2026-11-19T10:00:00Z") => admin.Create(new Entity("docusign_status")
             {
                 ["docusign_name"] = "Master agreement",
                 ["docusign_emailsubject"] = "Master agreement",
                 ["docusign_envelopeid"] = envelopeId,
                 ["docusign_envelopestatus"] = "sent",
-                ["docusign_laststatuschecktimestamp"] = "2026-11-19T10:00:00Z",
+                ["docusign_laststatuschecktimestamp"] = lastCheck,
                 ["docusign_parent_accountid"] = account,
             });
             var statusId = Status(Completed.ToUpper());
@@ -158,6 +158,11 @@ namespace DocuSign.Tests
             var textOnly = admin.All("annotation").Single(n => n.GetAttributeValue<string>("filename") == null);
             Assert.False(textOnly.GetAttributeValue<bool>("isdocument"));
             Assert.Contains("Master Agreement.docx is too large", textOnly.GetAttributeValue<string>("notetext"));
+
+            // Checked at 15:00 on the 21st, so the query starts at 15:00 on the 20th, after the completion.
+            var afternoon = Status(Completed, "2026-11-21T15:00:00Z");
+            admin.Request("updateallenvelopestatus", "strEntityLogicalName", "account", "strEntityId", account.Id.ToString());
+            Assert.Equal("sent", admin.Retrieve("docusign_status", afternoon, new ColumnSet(true)).GetAttributeValue<string>("docusign_envelopestatus"));
         }
     }
 }

@@ -174,7 +174,9 @@ namespace DocuSign.DSREST
             catch (WebException ex)
             {
                 // On a WebException, the service's error body is read and rethrown with the
-                // request URI. Each "=" in the URI becomes "eq" in the message text.
+                // request URI. Each "=" in the URI becomes "eq" in the message text. One without a
+                // response (a timeout or a connection failure) is rethrown as it is.
+                if (ex.Response == null) throw;
                 using (var stream = ex.Response.GetResponseStream())
                 using (var reader = new StreamReader(stream))
                 {
@@ -320,6 +322,7 @@ namespace DocuSign.DSREST
             }
             catch (WebException ex)
             {
+                if (ex.Response == null) throw;
                 using (Stream stream = ex.Response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(stream))
                 {
@@ -510,6 +513,7 @@ namespace DocuSign.DSREST
             }
             catch (WebException ex)
             {
+                if (ex.Response == null) throw;
                 using (var stream = ex.Response.GetResponseStream())
                 using (var reader = new StreamReader(stream))
                 {
@@ -530,9 +534,9 @@ namespace DocuSign.DSREST
             try
             {
                 // The date is formatted and then percent-encoded by hand. For example, 01/02/03
-                // 9:05:07 becomes 01%2F02%2F03%209%3A05%3A07. Only "/", ":" and space are
+                // 21:05:07 becomes 01%2F02%2F03%2021%3A05%3A07. Only "/", ":" and space are
                 // replaced, and the format uses no other reserved characters.
-                string strDate = dtOldest.ToString("MM/dd/yy h:mm:ss").Replace("/", "%2F").Replace(":", "%3A").Replace(" ", "%20");
+                string strDate = dtOldest.ToString("MM/dd/yy HH:mm:ss").Replace("/", "%2F").Replace(":", "%3A").Replace(" ", "%20");
 
                 string strUrl = string.Format("{0}/accounts/{1}/envelopes?from_date={2}&from_to_status=changed", this._baseAccountUrl, this._accountId, strDate);
 
@@ -555,6 +559,7 @@ namespace DocuSign.DSREST
             }
             catch (WebException ex)
             {
+                if (ex.Response == null) throw;
                 using (var stream = ex.Response.GetResponseStream())
                 using (var reader = new StreamReader(stream))
                 {

@@ -611,13 +611,13 @@ namespace DocuSign.DSREST {
 		[DataMember(Name = "createdDateTime", IsRequired = true)]
 		public string createdDateTime { get; set; }
 
-		[DataMember(Name = "deliveredDateTime", IsRequired = true)]
+		[DataMember(Name = "deliveredDateTime", IsRequired = false)]
 		public string deliveredDateTime { get; set; }
 
-		[DataMember(Name = "sentDateTime", IsRequired = true)]
+		[DataMember(Name = "sentDateTime", IsRequired = false)]
 		public string sentDateTime { get; set; }
 
-		[DataMember(Name = "completedDateTime", IsRequired = true)]
+		[DataMember(Name = "completedDateTime", IsRequired = false)]
 		public string completedDateTime { get; set; }
 
 		[DataMember(Name = "envelopeId", IsRequired = true)]

@@ -276,11 +276,13 @@ namespace DocuSign.EntityModels
         }
 
         /// <summary>
-        /// Case-sensitive, exact match on the full name; a null name returns false.
+        /// Case-sensitive, exact match on the full name; a null name returns false. The full name
+        /// is composed from names a user can edit, so the built-in account must also be a support
+        /// user (access mode 3), which an ordinary user cannot make himself.
         /// </summary>
         public bool IsTheSystemUser()
         {
-            return FullName == "SYSTEM";
+            return FullName == "SYSTEM" && _underlyingEntity.GetAttributeValue<OptionSetValue>("accessmode")?.Value == 3;
         }
 
     }

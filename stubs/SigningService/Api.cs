@@ -96,7 +96,7 @@ namespace SigningService
 
             app.MapGet(Root + "/envelopes", (HttpContext http, string accountId, string from_date) => AsMember(state, http, accountId, (account, member) =>
             {
-                if (!DateTime.TryParseExact(from_date, "MM/dd/yy h:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime from))
+                if (!DateTime.TryParseExact(from_date, "MM/dd/yy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime from))
                     return Error(400, "INVALID_REQUEST_PARAMETER", "from_date is not a date: " + from_date);
                 var changed = account.Envelopes.Where(e => e.StatusChangedDateTime >= from).ToList();
                 return Json(new EnvelopeStatusResponse

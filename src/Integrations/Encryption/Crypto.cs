@@ -76,7 +76,7 @@ namespace DocuSign.Integrations.Encryption
                 throw;
             }
 
-            if (Algorithm.IV.Length == 0 || Algorithm.Key.Length == 0)
+            if (!Initialized || Algorithm.IV.Length == 0 || Algorithm.Key.Length == 0)
                 throw new IndexOutOfRangeException("Cryptography not initialized");
         }
 
@@ -99,10 +99,8 @@ namespace DocuSign.Integrations.Encryption
             byte[] bytesUnicode = System.Text.Encoding.Unicode.GetBytes(data.ToCharArray());
 #pragma warning restore CS0219 // The variable 'bytesUnicode' is assigned but its value is never used
 
-            //get the unicode bytes to ascii bytes because when we do a cryptotransform -> padding problems cause extra bytes
-            byte[] bytes = new byte[data.Length];
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-            encoding.GetBytes(data, 0, data.Length, bytes, 0);
+            //get the UTF-8 bytes, which Decrypt reads back - the same as ascii bytes for ascii text
+            byte[] bytes = new UTF8Encoding().GetBytes(data);
 
             /*Encryption routines */
 

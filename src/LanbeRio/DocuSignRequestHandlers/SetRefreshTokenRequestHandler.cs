@@ -32,6 +32,10 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
                 accountConfig.CRMRefreshToken = refreshToken;
                 service.Update(accountConfig.UnderlyingEntity);
             }
+            else
+            {
+                throw new InvalidPluginExecutionException("Could not find the one DocuSign account configuration - the refresh token was not set");
+            }
             return "[\"ok\"]";
         }
 
