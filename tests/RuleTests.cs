@@ -80,13 +80,17 @@ namespace DocuSign.Tests
         }
 
         [Fact]
-        public void AnEncryptedPasswordDecryptsToItselfAndAnEnvelopeNeedsNoTimesItHasNotReached()
+        public void AnEncryptedPasswordDecryptsToItself()
         {
             Assert.True(Utilities.TryEncrypt("Kennwort-äöü-1", out string key, out string encrypted));
             var crypto = new Crypto(new AesManaged());
             crypto.Init(key);
             Assert.Equal("Kennwort-äöü-1", crypto.Decrypt(encrypted));
+        }
 
+        [Fact]
+        public void AnUnfinishedEnvelopeReadsWithoutTheTimesItHasNotReached()
+        {
             string sent = "{\"status\":\"sent\",\"createdDateTime\":\"2026-11-21T09:00:00Z\",\"sentDateTime\":\"2026-11-21T10:00:00Z\",\"envelopeId\":\"e2\"}";
             using var json = new MemoryStream(Encoding.UTF8.GetBytes(sent));
             Assert.Null(((EnvelopeResponse)new DataContractJsonSerializer(typeof(EnvelopeResponse)).ReadObject(json)).completedDateTime);
