@@ -303,7 +303,7 @@ namespace DocuSign
 
 
             OneToManyRelationshipMetadata[] relationshipMetadata = entityResponse.EntityMetadata.ManyToOneRelationships;
-            Array.Sort(relationshipMetadata, new RelationshpComparerByRefeferencedEntity());
+            Array.Sort(relationshipMetadata, new RelationshipComparerByReferencedEntity());
             int iCount = 0;
             Regex searchFilterMatcher = strSearchFilter.IsNullOrEmpty() ? null : new Regex(".*" + Regex.Escape(strSearchFilter) + ".*", RegexOptions.IgnoreCase);
             for (int i = 0; i < page; i++)

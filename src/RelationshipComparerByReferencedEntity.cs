@@ -7,7 +7,7 @@ namespace DocuSign
     /// <summary>
     /// Orders one-to-many relationships alphabetically by referenced entity, ignoring case.
     /// </summary>
-    public class RelationshpComparerByRefeferencedEntity : IComparer<OneToManyRelationshipMetadata>
+    public class RelationshipComparerByReferencedEntity : IComparer<OneToManyRelationshipMetadata>
     {
         public int Compare(OneToManyRelationshipMetadata x, OneToManyRelationshipMetadata y)
         {
