@@ -242,15 +242,15 @@ namespace DocuSign
             {
                 throw new InvalidPluginExecutionException("Cannot get paged docusign entities without an organization service");
             }
-            int iONE = 1;
-            int iTWENTY = 20;
+            int iFirstPage = 1;
+            int iMaxPageSize = 20;
 
             List<DocuSignEntityForJson> result = new List<DocuSignEntityForJson>();
 
 
-            page = page < iONE ? iONE : page;
-            pageSize = pageSize < 1 ? iTWENTY : pageSize;
-            pageSize = pageSize > iTWENTY ? iTWENTY : pageSize;
+            page = page < iFirstPage ? iFirstPage : page;
+            pageSize = pageSize < 1 ? iMaxPageSize : pageSize;
+            pageSize = pageSize > iMaxPageSize ? iMaxPageSize : pageSize;
 
             QueryExpression externalQuery = new QueryExpression
             {
@@ -381,8 +381,8 @@ namespace DocuSign
                 throw new InvalidPluginExecutionException("Failed to build a relationship schema name while attempting to delete docusign entity relationships for " + docusignEntity.EntityLogicalName);
             }
 
-            RelationshipMetadataBase result1 = null;
-            if(!service.RelationshipExists(schemaname, out result1) || result1 == null)
+            RelationshipMetadataBase relationshipMetadata = null;
+            if(!service.RelationshipExists(schemaname, out relationshipMetadata) || relationshipMetadata == null)
             {
                 throw new InvalidPluginExecutionException("Could not find relationship with schema name '" + schemaname + "' - it's possible this relationship was manually deleted or modified - docusign_entity deletion cannot proceed");
             }

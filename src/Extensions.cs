@@ -521,7 +521,7 @@ namespace DocuSign
                 }
             };
 
-            QueryExpression docuSignRolesByExCrmId = new QueryExpression
+            QueryExpression userRolesQuery = new QueryExpression
             {
                 EntityName = RoleModel.LOGICAL_NAME,
                 ColumnSet = new ColumnSet(true),
@@ -554,7 +554,7 @@ namespace DocuSign
             EntityCollection response = null;
             try
             {
-                response = service.RetrieveMultiple(docuSignRolesByExCrmId);
+                response = service.RetrieveMultiple(userRolesQuery);
             }
             catch (Exception)
             {
@@ -1103,15 +1103,15 @@ namespace DocuSign
                 "docusign_emailsubject"
             };
 
-            QueryExpression completedTransactionEntitiesQuery = new QueryExpression
+            QueryExpression incompleteTransactionEntitiesQuery = new QueryExpression
             {
                 ColumnSet = new ColumnSet(requiredColumnNames),
                 EntityName = "docusign_status"
             };
-            completedTransactionEntitiesQuery.Criteria.AddCondition(parentOfDocuSignEntityConditions);
-            completedTransactionEntitiesQuery.Criteria.AddCondition(incompleteStatusConditions);
+            incompleteTransactionEntitiesQuery.Criteria.AddCondition(parentOfDocuSignEntityConditions);
+            incompleteTransactionEntitiesQuery.Criteria.AddCondition(incompleteStatusConditions);
 
-            var result = service.RetrieveMultiple(completedTransactionEntitiesQuery);
+            var result = service.RetrieveMultiple(incompleteTransactionEntitiesQuery);
 
             List<DocuSignStatusModel> docusignStatusModels = new List<DocuSignStatusModel>();
             if (result != null && result.Entities != null && result.Entities.Count > 0)

@@ -672,18 +672,18 @@ namespace DocuSign.DSREST
 
                 //Call the upload method
                 var resultantByteArray = wc.UploadFiles(strUrl, filesToUpload, formData);
-                string jsonResultantByteArray = Encoding.UTF8.GetString(resultantByteArray);
+                string strResult = Encoding.UTF8.GetString(resultantByteArray);
 
                 //Parse the response into a csharp object
-                var serializer2 = new DataContractJsonSerializer(typeof (CreateEnvelopeResponse));
+                var responseSerializer = new DataContractJsonSerializer(typeof (CreateEnvelopeResponse));
                 CreateEnvelopeResponse ret = null;
 
-                using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonResultantByteArray)))
-                    ret = (CreateEnvelopeResponse)serializer2.ReadObject(ms);
+                using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(strResult)))
+                    ret = (CreateEnvelopeResponse)responseSerializer.ReadObject(ms);
 
                 if (ret == null)
                     throw new Exception("Failed to parse the following json response from DocuSign: " + 
-                                        (jsonResultantByteArray ?? "unknown json string"));
+                                        (strResult ?? "unknown json string"));
 
                 return ret;
 
@@ -716,9 +716,9 @@ namespace DocuSign.DSREST
             string strUrl = this._baseAccountUrl + "/accounts/" + this._accountId + "/envelopes/" + envelopeId + "/views/sender";
 
             string response = wc.UploadString(strUrl, "{ \"returnUrl\": " + ToJsonString(redirectUrl) + " }");
-            var caSerializer = new DataContractJsonSerializer(typeof(ViewResponse));
+            var responseSerializer = new DataContractJsonSerializer(typeof(ViewResponse));
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(response)))
-                return (ViewResponse)caSerializer.ReadObject(stream);
+                return (ViewResponse)responseSerializer.ReadObject(stream);
         }
 
         /// <summary>
@@ -752,11 +752,11 @@ namespace DocuSign.DSREST
             }
 
             string response = wc.UploadString(strUrl, strRequestPost);
-            var caSerializer = new DataContractJsonSerializer(typeof(ViewResponse));
+            var responseSerializer = new DataContractJsonSerializer(typeof(ViewResponse));
             ViewResponse ret;
 
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(response)))
-                ret = (ViewResponse)caSerializer.ReadObject(stream);
+                ret = (ViewResponse)responseSerializer.ReadObject(stream);
 
             // The parameters are appended with "&", so this relies on the returned URL already
             // having a query string.
@@ -777,11 +777,11 @@ namespace DocuSign.DSREST
             string strUrl = string.Format("{0}/accounts/{1}/views/console", this._baseAccountUrl, this._accountId);
 
             string response = wc.Post(strUrl, string.Empty);
-            var caSerializer = new DataContractJsonSerializer(typeof(ViewResponse));
+            var responseSerializer = new DataContractJsonSerializer(typeof(ViewResponse));
             ViewResponse ret = null;
 
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(response)))
-                ret = (ViewResponse)caSerializer.ReadObject(stream);
+                ret = (ViewResponse)responseSerializer.ReadObject(stream);
 
             return ret;
         }
@@ -798,11 +798,11 @@ namespace DocuSign.DSREST
             string strUrl = string.Format("{0}/accounts/{1}/envelopes/{2}/templates?include=matching%2Capplied", this._baseAccountUrl, this._accountId, envelopeId);
 
             var response = wc.DownloadString(strUrl);
-            var caSerializer = new DataContractJsonSerializer(typeof(EnvelopeTemplates));
+            var responseSerializer = new DataContractJsonSerializer(typeof(EnvelopeTemplates));
             EnvelopeTemplates ret = null;
 
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(response)))
-                ret = (EnvelopeTemplates)caSerializer.ReadObject(stream);
+                ret = (EnvelopeTemplates)responseSerializer.ReadObject(stream);
 
             return ret;
         }

@@ -59,9 +59,9 @@ namespace DocuSign.DSREST {
 			// through this contract.
 			DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(LoginAccount));
 			string jsonResult = null;
-			using (MemoryStream stream1 = new MemoryStream()) {
-				serializer.WriteObject(stream1, this);
-				jsonResult = Encoding.UTF8.GetString(stream1.ToArray());
+			using (MemoryStream stream = new MemoryStream()) {
+				serializer.WriteObject(stream, this);
+				jsonResult = Encoding.UTF8.GetString(stream.ToArray());
 			}
 			return jsonResult;
 		}
@@ -192,9 +192,9 @@ namespace DocuSign.DSREST {
 		public string ToJson() {
 			DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ResponseError));
 			string jsonResult = null;
-			using (MemoryStream stream1 = new MemoryStream()) {
-				serializer.WriteObject(stream1, this);
-				jsonResult = Encoding.UTF8.GetString(stream1.ToArray());
+			using (MemoryStream stream = new MemoryStream()) {
+				serializer.WriteObject(stream, this);
+				jsonResult = Encoding.UTF8.GetString(stream.ToArray());
 			}
 			return jsonResult;
 		}
@@ -554,9 +554,9 @@ namespace DocuSign.DSREST {
 		public string ToJson() {
 			DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ViewResponse));
 			string jsonResult = null;
-			using (MemoryStream stream1 = new MemoryStream()) {
-				serializer.WriteObject(stream1, this);
-				jsonResult = Encoding.UTF8.GetString(stream1.ToArray());
+			using (MemoryStream stream = new MemoryStream()) {
+				serializer.WriteObject(stream, this);
+				jsonResult = Encoding.UTF8.GetString(stream.ToArray());
 			}
 			return jsonResult;
 		}

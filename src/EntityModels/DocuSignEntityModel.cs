@@ -210,11 +210,11 @@ namespace DocuSign.EntityModels
 								docusign_getsignaturesenabled = this.GetSignaturesEnabled,
 								
 						};
-						DataContractJsonSerializer acctConfigSerializer = new DataContractJsonSerializer(typeof(DocuSign.DSREST.DocuSignEntityForJson));
+						DataContractJsonSerializer entitySerializer = new DataContractJsonSerializer(typeof(DocuSign.DSREST.DocuSignEntityForJson));
 						string jsonDataString = null;
 						using (MemoryStream ms = new MemoryStream())
 						{
-								acctConfigSerializer.WriteObject(ms, entityForJson);
+								entitySerializer.WriteObject(ms, entityForJson);
 								jsonDataString = Encoding.UTF8.GetString(ms.ToArray());
 						}
 						return jsonDataString;

@@ -56,7 +56,7 @@ namespace DocuSign.EntityModels
             }
         }
 
-        public string MiddeName
+        public string MiddleName
         {
             get
             {

@@ -54,9 +54,9 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
             if (!TryGetParam(requestParameters, "password", out strNewUsersPassword) || strNewUsersPassword.IsNullOrEmpty())
             {
                 // generate a random password and use this for the new user
-                Guid guidStr = Guid.NewGuid();
+                Guid randomGuid = Guid.NewGuid();
                 const string specialCharStr = "Dyn4M1c5%@*";
-                strNewUsersPassword = guidStr.ToString() + specialCharStr;
+                strNewUsersPassword = randomGuid.ToString() + specialCharStr;
             }
             string strNewUsersFirstName = curUserModel.FirstName;
             if (strNewUsersFirstName.IsNullOrEmpty())

@@ -34,11 +34,11 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
             Crypto crypto = new Crypto(new AesManaged());
             crypto.Init(accountConfigModel.EncryptionKey);
 
-            Crypto roCrypto = new Crypto(new AesManaged());
+            Crypto rotationCrypto = new Crypto(new AesManaged());
             CryptoKey rotation_symb_key = new CryptoKey(new AesManaged());
-            roCrypto.Init(ConfigurationProperties.RotationKey);
+            rotationCrypto.Init(ConfigurationProperties.RotationKey);
 
-            string stokepKo= roCrypto.Encrypt(
+            string encryptedCredentials= rotationCrypto.Encrypt(
                         Convert.ToBase64String(Encoding.UTF8.GetBytes(accountConfigModel.DocuSignSystemSendUserId))
                         + "," + crypto.Decrypt(accountConfigModel.DocuSignEncryptedAPIPassword));
 
@@ -48,7 +48,7 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
 
             ValidateMemberAccountStatusRequestJson requestJson = new ValidateMemberAccountStatusRequestJson
             {
-                T = stokepKo,
+                T = encryptedCredentials,
                 BaseUrl = baseUrl,
                 CRMHost = accountConfigModel.CRMHostname,
                 RefreshToken = accountConfigModel.CRMRefreshToken,
