@@ -1,6 +1,3 @@
-using Microsoft.Xrm.Sdk;
-using System;
-
 namespace DocuSign
 {
     using System;
@@ -21,7 +18,7 @@ namespace DocuSign
         /// This constructor leaves every field null, so any call to Trace or Log on such an
         /// instance throws.
         /// </summary>
-        public DSCrmTrace() { return; }
+        public DSCrmTrace() { }
 
         public DSCrmTrace(IServiceProvider serviceProvider, bool bLoggingEnabled)
         {

@@ -63,8 +63,7 @@ namespace DocuSign
                                     throw new InvalidPluginExecutionException("Cannot create DocuSign Entities without a DocuSign Account Configuration");
                                 }
 
-                                string entityLogicalName = entityModel.Name;
-                                entityModel.EntityLogicalName = entityLogicalName;
+                                entityModel.EntityLogicalName = entityModel.Name;
                                 if (entityModel.DocuSignAccountConfigRef == null || entityModel.DocuSignAccountConfigRef.Id == Guid.Empty)
                                 {
                                     entityModel.DocuSignAccountConfigRef = configModel.UnderlyingEntity.ToEntityReference(); 

@@ -27,7 +27,7 @@ namespace DocuSign
             if (!CurrentUser.HasPluginPermission()) return;
 
             // Users with the trace role get a DSCrmTrace instead of the platform tracing service.
-            ITracingService tracer = CurrentUser.HasDocuSignTraceRole() ? (ITracingService)new DSCrmTrace(serviceProvider, true) : (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+            ITracingService tracer = CurrentUser.HasDocuSignTraceRole() ? new DSCrmTrace(serviceProvider, true) : (ITracingService)serviceProvider.GetService(typeof(ITracingService));
 
             if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
             {

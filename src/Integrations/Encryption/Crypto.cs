@@ -94,11 +94,6 @@ namespace DocuSign.Integrations.Encryption
 
             String returnString = String.Empty;
 
-            //get the bytes from the string passed - we use unicode here because we know there will be unicode characters
-#pragma warning disable CS0219 // The variable 'bytesUnicode' is assigned but its value is never used
-            byte[] bytesUnicode = System.Text.Encoding.Unicode.GetBytes(data.ToCharArray());
-#pragma warning restore CS0219 // The variable 'bytesUnicode' is assigned but its value is never used
-
             //get the UTF-8 bytes, which Decrypt reads back - the same as ascii bytes for ascii text
             byte[] bytes = new UTF8Encoding().GetBytes(data);
 
@@ -130,17 +125,15 @@ namespace DocuSign.Integrations.Encryption
 
                             if (resultStream.Length > 0)
                             {
-#pragma warning disable CS0168 // The variable 'ex' is declared but never used
                                 try
                                 {
                                     //convert to string the bytes we have read and return the same
                                     returnString = System.Convert.ToBase64String(resultStream.GetBuffer(), 0, (int)resultStream.Length);
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     throw;
                                 }
-#pragma warning restore CS0168 // The variable 'ex' is declared but never used
                             }
                         }
                     }

@@ -202,10 +202,6 @@ namespace DocuSign.Integrations.Encryption
             if (string.IsNullOrEmpty(encodedStr))
                 return null;
 
-            //for decoding utf8
-            UTF8Encoding utf8Encode = new UTF8Encoding();
-            Decoder utf8Decode = utf8Encode.GetDecoder();
-
             //Convert the string back to a byte[]
             Byte[] bytes = Convert.FromBase64String(encodedStr);
 

@@ -106,11 +106,6 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
                     continue;
                 DocuSignStatusModel transaction = envelopeIdToTransaction_Map [envelopeId];
                 // Update the transaction model now with current status and time of status check, so we only have to update the model when its logically sound (envelope with id wasn't malformed, and status check time was as well)
-                OptionSetValue transactionActionOSV = transaction.TransactionActionOSV;
-                // This placeholder is assigned to a local only and is not read further in this
-                // method.
-                if (transactionActionOSV == null)
-                    transactionActionOSV = new OptionSetValue () { Value = -1 };
                 bool bSignatureAction = transaction.IsSigningAction ();
                 String strCurTransactionStatus = transaction.EnvelopeStatus;
                 // Transactions with no stored status are skipped entirely. They get no update,

@@ -25,8 +25,6 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
                 // external server request will fail if this is localhost
                 throw new InvalidPluginExecutionException("Cannot call API when target API server is `localhost'.  Deploy to a server reachable from this CRM tenant and try again.");
             }
-            WebClientWrapper webClientWrapper = new WebClientWrapper();
-
             String url = string.Format(
                   "https://{0}/partners/msdynamics/api/ValidateMemberAccountStatus",
                   ConfigurationProperties.PartnerHostName);
@@ -35,7 +33,6 @@ namespace DocuSign.LanbeRio.DocuSignRequestHandlers
             crypto.Init(accountConfigModel.EncryptionKey);
 
             Crypto rotationCrypto = new Crypto(new AesManaged());
-            CryptoKey rotation_symb_key = new CryptoKey(new AesManaged());
             rotationCrypto.Init(ConfigurationProperties.RotationKey);
 
             string encryptedCredentials= rotationCrypto.Encrypt(
