@@ -243,8 +243,6 @@ namespace DocuSign
             referencedEntity = referencedEntity.ToLower();
             referencingEntity = referencingEntity.ToLower();
 
-            Guid newRelationshipId = Guid.Empty;
-
             // Eligibility is checked before the create request. An exception from either metadata
             // check counts as not eligible, so the method throws here instead of failing inside
             // Execute.
@@ -289,9 +287,7 @@ namespace DocuSign
 
             var resp = (CreateOneToManyResponse)service.Execute(req);
 
-            newRelationshipId = resp.RelationshipId;
-
-            return newRelationshipId;
+            return resp.RelationshipId;
         }
         #endregion
 

@@ -111,10 +111,8 @@ namespace DocuSign.DSREST
         /// </summary>
         public static string BuildDSHeader(string username, string password, string integratorKey, string sobo = "")
         {
-            string strHeader = "{\"Username\":" + ToJsonString(username) + ",\"Password\":" + ToJsonString(password) + ",\"IntegratorKey\":" + ToJsonString(integratorKey)
+            return "{\"Username\":" + ToJsonString(username) + ",\"Password\":" + ToJsonString(password) + ",\"IntegratorKey\":" + ToJsonString(integratorKey)
                             + (string.IsNullOrEmpty(sobo) ? string.Empty : ",\"SendOnBehalfOf\":" + ToJsonString(sobo)) + "}";
-
-            return strHeader;
         }
 
         /// <summary>

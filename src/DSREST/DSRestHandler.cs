@@ -46,8 +46,7 @@ namespace DocuSign.DSREST
         {
             // Concatenates each header as "key:value" with no separator between pairs, so the
             // result is for display only.
-            string headers = WC.Headers.AllKeys.Aggregate("", (current, key) => current + (key + ":" + WC.Headers[key]));
-            return headers;
+            return WC.Headers.AllKeys.Aggregate("", (current, key) => current + (key + ":" + WC.Headers[key]));
         }
 
         public void ClearHeaders()
@@ -94,17 +93,13 @@ namespace DocuSign.DSREST
         public virtual string Put(string url, string data)
         {
             this.StatusCode = null;
-            string result = WC.UploadString(url, "PUT", data);
-
-            return result;
+            return WC.UploadString(url, "PUT", data);
         }
 
         public virtual string Post(string url, string data)
         {
             this.StatusCode = null;
-            string result = WC.UploadString(url, "POST", data);
-
-            return result;
+            return WC.UploadString(url, "POST", data);
         }
 
         public virtual string DownloadString(string url)
